@@ -50,10 +50,10 @@ namespace Microsoft.Web.WebView2.WinForms
 
 namespace Microsoft.Web.WebView2.Core
 {
-    public enum CoreWebView2WebResourceContext { All, Document }
-    public enum CoreWebView2PermissionKind { UnknownPermission, Microphone }
+    public enum CoreWebView2WebResourceContext { Document }
+    public enum CoreWebView2PermissionKind { Microphone }
     public enum CoreWebView2PermissionState { Default, Allow, Deny }
-    public enum CoreWebView2ServerCertificateErrorAction { AlwaysAllow, Cancel, Default }
+    public enum CoreWebView2ServerCertificateErrorAction { Default, AlwaysAllow }
 
     public class CoreWebView2EnvironmentOptions
     {
