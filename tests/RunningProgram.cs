@@ -17,7 +17,7 @@ sealed class RunningProgram : IDisposable
     readonly Process process;
     readonly List<string> output = new List<string>(), errors = new List<string>();
 
-    public RunningProgram(string sizeFile = null) {
+    public RunningProgram() {
         string root = Path.Combine(Path.GetTempPath(), "rongyou-test-" + Guid.NewGuid().ToString("N"));
         Folder = Path.Combine(root, "app");
         DataFolder = Path.Combine(root, "data");
@@ -26,7 +26,6 @@ sealed class RunningProgram : IDisposable
         Directory.CreateDirectory(Path.Combine(DataFolder, "Syralio"));
         foreach (string name in new[] { "rongyou.exe", "Microsoft.Web.WebView2.WinForms.dll", "libdwmapi.so", "libuser32.so" })
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name), Path.Combine(Folder, name));
-        if (sizeFile != null) File.WriteAllText(SizeFile, sizeFile);
         var start = new ProcessStartInfo("mono", Path.Combine(Folder, "rongyou.exe")) {
             UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
             StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8
