@@ -23,7 +23,7 @@ namespace Microsoft.Web.WebView2.WinForms
         public Color DefaultBackgroundColor { get { return BackColor; } set { BackColor = value; } }
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment) {
-            CoreWebView2 = new CoreWebView2(this);
+            CoreWebView2 = new CoreWebView2();
             // The page sees its window's place, size and state (screenX, outerWidth,
             // visibilityState); each change is one line.
             Form window = FindForm();
@@ -153,11 +153,8 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2
     {
-        readonly Control host;
         readonly List<string> scripts = new List<string>();
         readonly List<Regex> filters = new List<Regex>();
-
-        internal CoreWebView2(Control host) { this.host = host; }
 
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
         public string Source { get; private set; } = "about:blank";
