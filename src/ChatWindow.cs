@@ -279,7 +279,7 @@ sealed class ChatWindow : Form
             view.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
             view.CoreWebView2.NavigationStarting += (sender, args) => args.Cancel = !IsBundledPage(args.Uri);
             view.CoreWebView2.NewWindowRequested += (sender, args) => args.Handled = true;
-            view.CoreWebView2.WebMessageReceived += HandleCacheMessage;
+            view.CoreWebView2.WebMessageReceived += HandleWebMessage;
             view.CoreWebView2.PermissionRequested += HandleMicrophonePermission;
             await view.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
                 "window.rongyouFramelessLogin = true; window.__desktopUpdater = true; window.__desktopClient = true; window.__desktopCommunity = true; window.__appVersion = '" +
@@ -322,7 +322,7 @@ sealed class ChatWindow : Form
             string.Equals(uri.GetLeftPart(UriPartial.Authority), Origin, StringComparison.Ordinal);
     }
 
-    async void HandleCacheMessage(object sender, CoreWebView2WebMessageReceivedEventArgs args) {
+    async void HandleWebMessage(object sender, CoreWebView2WebMessageReceivedEventArgs args) {
         if (!IsBundledPage(args.Source)) return; // Cache must never be reachable from a remote document.
         Dictionary<string, object> request;
         try { request = json.Deserialize<Dictionary<string, object>>(args.WebMessageAsJson); } catch (ArgumentException) { return; }

@@ -128,7 +128,7 @@ public class RuleTests
                 var message = new CoreWebView2WebMessageReceivedEventArgs();
                 typeof(CoreWebView2WebMessageReceivedEventArgs).GetProperty("Source").SetValue(message, source);
                 typeof(CoreWebView2WebMessageReceivedEventArgs).GetProperty("WebMessageAsJson").SetValue(message, "{\"operation\":\"windowChat\"}");
-                window.Call("HandleCacheMessage", null, message);
+                window.Call("HandleWebMessage", null, message);
                 Assert.Equal(source.StartsWith("https://chat-service.example/"), window.Field("chatMode"));
             }
         }
