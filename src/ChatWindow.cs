@@ -48,8 +48,8 @@ sealed class ChatWindow : Form
         if (DwmSetWindowAttribute(Handle, 33, ref value, sizeof(int)) != 0) return false;
         var margins = login ? new Margins { Left = 1, Right = 1, Top = 1, Bottom = 1 } : new Margins();
         DwmExtendFrameIntoClientArea(Handle, ref margins);
-        int shadow = -2;
-        DwmSetWindowAttribute(Handle, 34, ref shadow, sizeof(int));
+        int noBorderColor = -2;
+        DwmSetWindowAttribute(Handle, 34, ref noBorderColor, sizeof(int));
         return true;
     }
 
@@ -203,16 +203,16 @@ sealed class ChatWindow : Form
         MinimizeBox = chat;
         MinimumSize = chat ? ChatMinimumSize(area, dpi) : Size.Empty;
         if (!chat) {
-            int noRound = 1;
-            DwmSetWindowAttribute(Handle, 38, ref noRound, sizeof(int));
+            int noBackdrop = 1;
+            DwmSetWindowAttribute(Handle, 38, ref noBackdrop, sizeof(int));
             ClientSize = LoginSize(area, dpi);
             CenterOn(area);
             ApplyLoginCorners(dpi);
             return;
         }
         UseSystemCorners(false);
-        int rounded = 3;
-        DwmSetWindowAttribute(Handle, 38, ref rounded, sizeof(int));
+        int transientBackdrop = 3;
+        DwmSetWindowAttribute(Handle, 38, ref transientBackdrop, sizeof(int));
         var oldRegion = Region;
         Region = null;
         if (oldRegion != null) oldRegion.Dispose();
