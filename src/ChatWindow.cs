@@ -4,10 +4,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -511,7 +509,7 @@ sealed class ChatWindow : Form
     static extern bool ReleaseCapture();
     [DllImport("user32.dll")]
     static extern IntPtr SendMessage(IntPtr window, uint message, IntPtr wParam, IntPtr lParam);
-    [DllImport("user32.dll", EntryPoint = "GetDpiForWindow")]
+    [DllImport("user32.dll")]
     static extern uint GetDpiForWindow(IntPtr window);
 
     sealed class HostedPageLoader
