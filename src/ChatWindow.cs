@@ -282,7 +282,7 @@ sealed class ChatWindow : Form
             await view.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
                 "window.rongyouFramelessLogin = true; window.__desktopUpdater = true; window.__desktopClient = true; window.__desktopCommunity = true; window.__appVersion = '" +
                 Assembly.GetExecutingAssembly().GetName().Version + "';");
-            view.CoreWebView2.AddWebResourceRequestedFilter("https://chat-service.example/*", CoreWebView2WebResourceContext.Document);
+            view.CoreWebView2.AddWebResourceRequestedFilter(Origin + "/*", CoreWebView2WebResourceContext.Document);
             view.CoreWebView2.WebResourceRequested += loader.HandleRequested;
             view.CoreWebView2.Navigate(Origin + "/?window=" + slot);
         } catch (Exception ex) {
